@@ -1,3 +1,4 @@
+using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Org.BouncyCastle.Asn1;
@@ -8,6 +9,7 @@ using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Utilities.Collections;
 using Org.BouncyCastle.X509;
+using AttributeTable = Org.BouncyCastle.Asn1.Cms.AttributeTable;
 
 namespace EImzaClient.Services
 {
