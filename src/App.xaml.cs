@@ -55,7 +55,10 @@ namespace EImzaClient
                 ex.Handled = true;
             };
 
-            MainWin = (MainWindow)MainWindow;
+            // The window is made here, not through StartupUri, so MainWin is set before links
+            // arrive and a later launch that shuts down never opens one.
+            MainWin = new MainWindow();
+            MainWin.Show();
 
             // Named pipe server: ikinci instance'lardan gelen URI'yi dinle
             var pipeThread = new Thread(PipeServerLoop) { IsBackground = true };
