@@ -116,7 +116,7 @@ namespace EImzaClient.Services
 
             var issuerSerial = new DerSequence(
                 new GeneralNames(new GeneralName(GeneralName.DirectoryName,
-                    new X509Name(cert.IssuerName.Name))),
+                    X509Name.GetInstance(cert.IssuerName.RawData))),
                 new DerInteger(new BigInteger(cert.SerialNumber, 16)));
 
             var essiV2 = new DerSequence(
@@ -145,7 +145,7 @@ namespace EImzaClient.Services
             string sigAlg = ecdsa != null ? "SHA256withECDSA" : "SHA256withRSA";
 
             var signerInfoGen = new SignerInfoGeneratorBuilder()
-                .WithSignedAttributeGenerator(new DefaultSignedAttributeTableGenerator(signedAttrs))
+                .WithSignedAttributeGenerator(new SimpleAttributeTableGenerator(signedAttrs))
                 .Build(new ExternalSignatureFactory(sigAlg, signature), bcCert);
 
             gen.AddSignerInfoGenerator(signerInfoGen);

@@ -35,7 +35,7 @@ public class CertificateService
             if (!cert.HasPrivateKey) continue;
             // Only expiry is checked here. A certificate whose NotBefore is still in the future is
             // kept.
-            if (cert.NotAfter <= DateTime.UtcNow) continue;
+            if (cert.NotAfter <= DateTime.Now) continue;
 
             // Yalnızca akıllı kart sertifikaları
             if (!IsSmartCardCert(cert)) continue;
