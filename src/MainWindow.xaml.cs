@@ -6,17 +6,24 @@ using System.Windows.Threading;
 using EImzaClient.Dialogs;
 using EImzaClient.Models;
 using EImzaClient.Services;
+using Net.Pkcs11Interop.Common;
 
 namespace EImzaClient
 {
     public partial class MainWindow : Window
     {
+        /// <summary>
+        /// Bilinen akıllı kart sürücülerinin PKCS#11 modülleri.
+        /// </summary>
+        private static readonly string[] Pkcs11Modules = { "akisp11.dll", "etpkcs11.dll", "asepkcs.dll" };
+
         private readonly ObservableCollection<BelgeListeItem> _items = new();
         private readonly ObservableCollection<LogEntry> _log = new();
         private readonly DispatcherTimer _timer = new();
         private AppConfig _config = new();
         private HttpClient? _httpClient;
         private EImzaApiClient _api = null!;
+        private CertificateService _certificateService = null!;
 
         public MainWindow()
         {
@@ -40,7 +47,10 @@ namespace EImzaClient
             _config = config;
             _httpClient?.Dispose();
             _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(config.HttpTimeoutSeconds) };
+            // Güvenilir CA listesi de sunucudan anahtarla alınır
+            _httpClient.DefaultRequestHeaders.Add("X-Api-Key", config.ApiKey);
             _api = new EImzaApiClient(_httpClient, config.EImzaBaseUrl, config.ApiKey);
+            _certificateService = new CertificateService(_httpClient);
             _timer.Interval = TimeSpan.FromSeconds(config.PollingIntervalSeconds);
             _timer.Start();
         }
@@ -88,10 +98,101 @@ namespace EImzaClient
             await SignAsync(item);
         }
 
+        /// <summary>
+        /// Belgeyi alır, imza sertifikasını seçer (önce PKCS#11 kart, yoksa Windows deposu), CA'sını
+        /// denetler, CAdES imzalar ve imzayı sunucuya yükler.
+        /// </summary>
         private async Task SignAsync(BelgeListeItem item)
         {
-            Log($"{item.IslemKodu} seçildi; imzalama henüz yok.", Brushes.Orange);
-            await Task.CompletedTask;
+            Pkcs11Service? card = null;
+            try
+            {
+                Log($"{item.IslemKodu} imzalanıyor…", Brushes.Gray);
+                var document = await _api.GetDocumentAsync(item.Request.RequestId);
+
+                card = OpenCard();
+                var cardCerts = new List<Pkcs11CardInfo>();
+                for (string? message = null; card != null;)
+                {
+                    var pinDialog = new PinDialog(message) { Owner = this };
+                    if (pinDialog.ShowDialog() != true)
+                    {
+                        Log("PIN girişi iptal edildi.", Brushes.Orange);
+                        return;
+                    }
+                    try
+                    {
+                        cardCerts = card.Login(pinDialog.Pin);
+                        break;
+                    }
+                    catch (Pkcs11Exception ex) when (ex.RV == CKR.CKR_PIN_INCORRECT)
+                    {
+                        Log("PIN hatalı.", Brushes.Orange);
+                        message = "PIN hatalı. Lütfen tekrar deneyin.";
+                    }
+                }
+                var certs = card != null
+                    ? cardCerts.Select(c => c.Certificate).ToList()
+                    : _certificateService.GetSmartCardCertificates();
+
+                if (certs.Count == 0)
+                {
+                    Log("İmza sertifikası bulunamadı.", Brushes.Red);
+                    return;
+                }
+                var cert = certs[0];
+                if (certs.Count > 1)
+                {
+                    var certDialog = new CertSelectDialog(certs) { Owner = this };
+                    if (certDialog.ShowDialog() != true)
+                    {
+                        Log("Sertifika seçimi iptal edildi.", Brushes.Orange);
+                        return;
+                    }
+                    cert = certDialog.SelectedCert!;
+                }
+
+                if (!_config.SkipCaValidation)
+                {
+                    var trusted = await _certificateService.FetchTrustedCaHashesAsync(_config.TrustedCaHashListUrl);
+                    if (!_certificateService.IsCertificateTrusted(cert, trusted))
+                    {
+                        Log($"Sertifikanın CA'sı güvenilir listede değil: {cert.Issuer}", Brushes.Red);
+                        return;
+                    }
+                }
+
+                var cardCert = cardCerts.FirstOrDefault(c => c.Certificate == cert);
+                var signer = new CadesSigningService();
+                var signature = cardCert != null
+                    ? signer.Sign(document, cert, data => Pkcs11Service.Sign(cardCert, data))
+                    : signer.Sign(document, cert);
+
+                await _api.UploadSignatureAsync(item.Request.RequestId, signature);
+                Log($"{item.IslemKodu} imzalandı ve gönderildi.", Brushes.Green);
+                await RefreshAsync();
+            }
+            catch (Exception ex)
+            {
+                Log($"{item.IslemKodu} imzalanamadı: {ex.Message}", Brushes.Red);
+            }
+            finally
+            {
+                card?.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Bilinen kart sürücülerinden ilk yüklenen ve kartı takılı olanı açar; yoksa null.
+        /// </summary>
+        private static Pkcs11Service? OpenCard()
+        {
+            foreach (var module in Pkcs11Modules)
+            {
+                try { return new Pkcs11Service(module); }
+                catch (Exception) { /* sürücü yok ya da kart takılı değil */ }
+            }
+            return null;
         }
 
         private async void RefreshBtn_Click(object sender, RoutedEventArgs e) => await RefreshAsync();
