@@ -12,8 +12,8 @@ public sealed class StandInServer : IDisposable
 {
     public const string ApiKey = "test-api-key";
     public string BaseUrl { get; }
-    public X509Certificate2 Ca { get; } = CreateCertificate("CN=Test Kök CA", null, DateTimeOffset.Now.AddYears(1));
-    public HttpClient Http { get; } = new();
+    public X509Certificate2 Ca { get; } = CreateCertificate("CN=Test Kök CA, O=Test Kurum, C=TR", null, DateTimeOffset.Now.AddYears(1));
+    public HttpClient Http { get; } = new() { DefaultRequestHeaders = { { "X-Api-Key", ApiKey } } };
     private readonly Process _process;
 
     public StandInServer()
@@ -36,12 +36,8 @@ public sealed class StandInServer : IDisposable
     /// </summary>
     public async Task<string> CreateRequestAsync(string description, byte[] document)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, BaseUrl + "/api/sign-requests")
-        {
-            Content = JsonContent.Create(new { description, documentBase64 = Convert.ToBase64String(document) })
-        };
-        request.Headers.Add("X-Api-Key", ApiKey);
-        using var response = await Http.SendAsync(request);
+        using var response = await Http.PostAsJsonAsync(BaseUrl + "/api/sign-requests",
+            new { description, documentBase64 = Convert.ToBase64String(document) });
         response.EnsureSuccessStatusCode();
         return (await response.Content.ReadFromJsonAsync<Created>())!.RequestId;
     }
