@@ -8,12 +8,14 @@ namespace EImzaClient.Models;
 /// </summary>
 public class AppConfig
 {
-    public string EImzaBaseUrl { get; set; } = "http://localhost:5080";
+    private const string DefaultBaseUrl = "http://localhost:5080";
+
+    public string EImzaBaseUrl { get; set; } = DefaultBaseUrl;
     public string ApiKey { get; set; } = "";
     public int PollingIntervalSeconds { get; set; } = 5;
     public int HttpTimeoutSeconds { get; set; } = 30;
     public bool SkipCaValidation { get; set; }
-    public string TrustedCaHashListUrl { get; set; } = "http://localhost:5080/api/trusted-ca-hashes";
+    public string TrustedCaHashListUrl { get; set; } = DefaultBaseUrl + "/api/trusted-ca-hashes";
 
     public static string FilePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EImzaClient", "config.json");
