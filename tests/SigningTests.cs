@@ -46,14 +46,16 @@ public class SigningTests(StandInServer server)
         var service = new CertificateService(server.Http);
         var trusted = await service.FetchTrustedCaHashesAsync(server.BaseUrl + "/api/trusted-ca-hashes");
         using var signerCert = StandInServer.CreateCertificate("CN=İmzacı", server.Ca, DateTimeOffset.Now.AddMonths(6));
+        using var expired = StandInServer.CreateCertificate("CN=Süresi Dolmuş İmzacı", server.Ca, DateTimeOffset.Now.AddDays(-1));
         using var ca = X509CertificateLoader.LoadCertificate(server.Ca.RawData);
-        using var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        using var root = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
         root.Open(OpenFlags.ReadWrite);
         root.Add(ca);
         try
         {
             Assert.True(service.IsCertificateTrusted(signerCert, trusted));
             Assert.False(service.IsCertificateTrusted(signerCert, new TrustedCaHashList { Hashes = { "00" } }));
+            Assert.False(service.IsCertificateTrusted(expired, trusted));
         }
         finally
         {

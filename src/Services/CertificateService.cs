@@ -56,11 +56,13 @@ public class CertificateService
         {
             using var rsa = cert.GetRSAPrivateKey();
 
-            // An RSA CNG key counts as a smart card key unless its provider is one of the listed
-            // software providers.
-            if (rsa is RSACng rsaCng)
+            // An RSA key, CNG or legacy CAPI, counts as a smart card key unless its provider is one
+            // of the listed software providers.
+            if (rsa is RSACng or RSACryptoServiceProvider)
             {
-                var providerName = rsaCng.Key.Provider.Provider;
+                var providerName = rsa is RSACng rsaCng
+                    ? rsaCng.Key.Provider.Provider
+                    : ((RSACryptoServiceProvider)rsa).CspKeyContainerInfo.ProviderName;
                 // Yazılımsal olmayan, akıllı kart CSP'leri
                 return !new[]
                 {
@@ -68,6 +70,7 @@ public class CertificateService
                     "Microsoft Strong Cryptographic Provider",
                     "Microsoft Base Cryptographic Provider",
                     "Microsoft Enhanced Cryptographic Provider v1.0",
+                    "Microsoft Enhanced RSA and AES Cryptographic Provider",
                     "Microsoft RSA SChannel Cryptographic Provider"
                 }.Any(s => providerName.Equals(s, StringComparison.OrdinalIgnoreCase));
             }
@@ -118,11 +121,12 @@ public class CertificateService
     {
         // Zincir inşa et
         using var chain = new X509Chain();
-        // With revocation off, the result of Build is not used. A fingerprint match on any element
-        // counts as trust.
+        // Revocation is not checked, and the machine need not trust the root: the server's list
+        // decides. Otherwise the chain must be valid before a fingerprint match counts as trust.
         chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-        chain.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreEndRevocationUnknown;
-        chain.Build(cert);
+        chain.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreEndRevocationUnknown
+            | X509VerificationFlags.AllowUnknownCertificateAuthority;
+        if (!chain.Build(cert)) return false;
 
         // Zincirdeki her elemanın SHA256'sını kontrol et
         foreach (var element in chain.ChainElements)
