@@ -48,9 +48,9 @@ public class SigningTests(StandInServer server)
         using var signerCert = StandInServer.CreateCertificate("CN=İmzacı", server.Ca, DateTimeOffset.Now.AddMonths(6));
         using var expired = StandInServer.CreateCertificate("CN=Süresi Dolmuş İmzacı", server.Ca, DateTimeOffset.Now.AddDays(-1));
         using var ca = X509CertificateLoader.LoadCertificate(server.Ca.RawData);
-        using var root = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
-        root.Open(OpenFlags.ReadWrite);
-        root.Add(ca);
+        using var intermediates = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
+        intermediates.Open(OpenFlags.ReadWrite);
+        intermediates.Add(ca);
         try
         {
             Assert.True(service.IsCertificateTrusted(signerCert, trusted));
@@ -59,7 +59,7 @@ public class SigningTests(StandInServer server)
         }
         finally
         {
-            root.Remove(ca);
+            intermediates.Remove(ca);
         }
 
         var failure = await Assert.ThrowsAsync<Exception>(() => service.FetchTrustedCaHashesAsync(server.BaseUrl + "/yok"));

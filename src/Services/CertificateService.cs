@@ -58,11 +58,14 @@ public class CertificateService
 
             // An RSA key, CNG or legacy CAPI, counts as a smart card key unless its provider is one
             // of the listed software providers.
-            if (rsa is RSACng or RSACryptoServiceProvider)
+            var providerName = rsa switch
             {
-                var providerName = rsa is RSACng rsaCng
-                    ? rsaCng.Key.Provider.Provider
-                    : ((RSACryptoServiceProvider)rsa).CspKeyContainerInfo.ProviderName;
+                RSACng rsaCng => rsaCng.Key.Provider.Provider,
+                RSACryptoServiceProvider rsaCsp => rsaCsp.CspKeyContainerInfo.ProviderName,
+                _ => null
+            };
+            if (providerName != null)
+            {
                 // Yazılımsal olmayan, akıllı kart CSP'leri
                 return !new[]
                 {
