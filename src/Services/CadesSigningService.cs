@@ -79,10 +79,10 @@ namespace EImzaClient.Services
             var certHash = System.Security.Cryptography.SHA256.HashData(signerCert.RawData);
             // Binds the signing certificate into the signed attributes by its SHA-256 hash plus
             // issuer and serial number.
-            var essCertIdV2 = BuildEssCertV2(certHash, signerCert);
+            var signingCertificateV2 = BuildEssCertV2(certHash, signerCert);
             attrs.Add(new Org.BouncyCastle.Asn1.Cms.Attribute(
                 new DerObjectIdentifier("1.2.840.113549.1.9.16.2.47"),
-                new DerSet(essCertIdV2)));
+                new DerSet(signingCertificateV2)));
 
             // 5. MIME türü (özel OID)
             string mimeType = DetectMimeType(data);
@@ -119,14 +119,14 @@ namespace EImzaClient.Services
                     X509Name.GetInstance(cert.IssuerName.RawData))),
                 new DerInteger(new BigInteger(cert.SerialNumber, 16)));
 
-            var essiV2 = new DerSequence(
+            var essCertIdV2 = new DerSequence(
                 sha256,
                 new DerOctetString(certHash),
                 issuerSerial);
 
             // Wrapped twice: the outer SEQUENCE is the SigningCertificateV2 whose single certs
             // entry is the ESSCertIDv2.
-            return new DerSequence(new DerSequence(essiV2));
+            return new DerSequence(new DerSequence(essCertIdV2));
         }
 
         // CmsSignedData şablonu oluştur, signedAttrs ile signerInfo'yu yeniden kur
