@@ -186,7 +186,7 @@ public class CertificateService
 
         if (certs.Count == 1)
         {
-            Console.WriteLine($"\n  Tek sertifika bulundu, otomatik seçildi: [{1}]");
+            Console.WriteLine("\n  Tek sertifika bulundu, otomatik seçildi: [1]");
             return certs[0];
         }
 
