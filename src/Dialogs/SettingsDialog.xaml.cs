@@ -40,7 +40,7 @@ namespace EImzaClient.Dialogs
             Config.ApiKey = ApiKeyBox.Text.Trim();
             // Non-numeric input falls back to 5 seconds and values below 1 are raised to 1, e.g.
             // "0" or "-3" become 1.
-            Config.PollingIntervalSeconds = int.TryParse(IntervalBox.Text, out int iv) ? Math.Max(1, iv) : 5;
+            Config.PollingIntervalSeconds = int.TryParse(IntervalBox.Text, out int interval) ? Math.Max(1, interval) : 5;
             Config.SkipCaValidation = SkipCaBox.IsChecked ?? false;
             // The hash-list address is derived from the base URL only when none is set, so an
             // existing value survives a base URL change.
