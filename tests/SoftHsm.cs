@@ -46,22 +46,23 @@ public static class SoftHsm
         using var session = slot.OpenSession(SessionType.ReadWrite);
         session.Login(CKU.CKU_USER, Pin);
         var key = cert.GetRSAPrivateKey()!.ExportParameters(true);
-        var a = factories.ObjectAttributeFactory;
+        var attributes = factories.ObjectAttributeFactory;
         byte[] id = { 0x01 };
         session.CreateObject(new List<IObjectAttribute>
         {
-            a.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY), a.Create(CKA.CKA_KEY_TYPE, CKK.CKK_RSA),
-            a.Create(CKA.CKA_TOKEN, true), a.Create(CKA.CKA_PRIVATE, true), a.Create(CKA.CKA_SIGN, true),
-            a.Create(CKA.CKA_ID, id), a.Create(CKA.CKA_MODULUS, key.Modulus),
-            a.Create(CKA.CKA_PUBLIC_EXPONENT, key.Exponent), a.Create(CKA.CKA_PRIVATE_EXPONENT, key.D),
-            a.Create(CKA.CKA_PRIME_1, key.P), a.Create(CKA.CKA_PRIME_2, key.Q), a.Create(CKA.CKA_EXPONENT_1, key.DP),
-            a.Create(CKA.CKA_EXPONENT_2, key.DQ), a.Create(CKA.CKA_COEFFICIENT, key.InverseQ)
+            attributes.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY), attributes.Create(CKA.CKA_KEY_TYPE, CKK.CKK_RSA),
+            attributes.Create(CKA.CKA_TOKEN, true), attributes.Create(CKA.CKA_PRIVATE, true),
+            attributes.Create(CKA.CKA_SIGN, true), attributes.Create(CKA.CKA_ID, id),
+            attributes.Create(CKA.CKA_MODULUS, key.Modulus), attributes.Create(CKA.CKA_PUBLIC_EXPONENT, key.Exponent),
+            attributes.Create(CKA.CKA_PRIVATE_EXPONENT, key.D), attributes.Create(CKA.CKA_PRIME_1, key.P),
+            attributes.Create(CKA.CKA_PRIME_2, key.Q), attributes.Create(CKA.CKA_EXPONENT_1, key.DP),
+            attributes.Create(CKA.CKA_EXPONENT_2, key.DQ), attributes.Create(CKA.CKA_COEFFICIENT, key.InverseQ)
         });
         session.CreateObject(new List<IObjectAttribute>
         {
-            a.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE), a.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509),
-            a.Create(CKA.CKA_TOKEN, true), a.Create(CKA.CKA_ID, id), a.Create(CKA.CKA_VALUE, cert.RawData),
-            a.Create(CKA.CKA_SUBJECT, cert.SubjectName.RawData)
+            attributes.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE), attributes.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509),
+            attributes.Create(CKA.CKA_TOKEN, true), attributes.Create(CKA.CKA_ID, id),
+            attributes.Create(CKA.CKA_VALUE, cert.RawData), attributes.Create(CKA.CKA_SUBJECT, cert.SubjectName.RawData)
         });
         session.Logout();
     }
