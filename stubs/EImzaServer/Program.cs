@@ -5,6 +5,7 @@
 //   dotnet run --project stubs/EImzaServer -- --urls http://127.0.0.1:5080 --api-key KEY --ca-certs ca.cer[,ca2.cer]
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Org.BouncyCastle.Cms;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -13,8 +14,7 @@ var app = builder.Build();
 var apiKey = app.Configuration["api-key"] ?? throw new ArgumentException("--api-key is required");
 var caHashes = (app.Configuration["ca-certs"] ?? "")
     .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-    .Select(path => Convert.ToHexStringLower(SHA256.HashData(
-        System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadCertificateFromFile(path).RawData)))
+    .Select(path => Convert.ToHexStringLower(SHA256.HashData(X509CertificateLoader.LoadCertificateFromFile(path).RawData)))
     .ToList();
 var requests = new ConcurrentDictionary<string, Request>();
 
